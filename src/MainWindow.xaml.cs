@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -18,15 +19,16 @@ namespace JalviBex
 {
     public partial class MainWindow : Window
     {
-        private const string BASE_URL = "http://203.0.113.10/update/";
-        private const string FILELIST_URL = "http://203.0.113.10/update/filelist.txt";
-        private const string FILES_BASE_URL = "http://203.0.113.10/update/files/";
-        private const string NOTICES_URL = "http://203.0.113.10/update/notices.txt";
+        private static readonly string SERVER_URL = ConfigurationManager.AppSettings["ServerUrl"];
+        private static readonly string BASE_URL = SERVER_URL + "update/";
+        private static readonly string FILELIST_URL = BASE_URL + "filelist.txt";
+        private static readonly string FILES_BASE_URL = BASE_URL + "files/";
+        private static readonly string NOTICES_URL = BASE_URL + "notices.txt";
         
         // Official URLs
-        private const string WEBSITE_URL = "http://203.0.113.10/";
+        private static readonly string WEBSITE_URL = SERVER_URL;
         private const string DISCORD_URL = "https://discord.gg/examplecode";
-        private const string VOTE_URL = "http://203.0.113.10/vote.php";
+        private static readonly string VOTE_URL = SERVER_URL + "vote.php";
         
         private const string GAME_EXE = "engine.exe";
         private const string GAME_ARGS = "/kalserver";
@@ -137,7 +139,7 @@ namespace JalviBex
                 using (HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) })
                 {
                     // Query live API statistics endpoint
-                    string jsonStr = await http.GetStringAsync("http://203.0.113.10/api/server_info.php");
+                    string jsonStr = await http.GetStringAsync(SERVER_URL + "api/server_info.php");
                     sw.Stop();
                     latencyMs = sw.ElapsedMilliseconds;
 
@@ -177,7 +179,7 @@ namespace JalviBex
                 {
                     using (var tcp = new System.Net.Sockets.TcpClient())
                     {
-                        var connectTask = tcp.ConnectAsync("203.0.113.10", 30000);
+                        var connectTask = tcp.ConnectAsync(new Uri(SERVER_URL).Host, 30000);
                         var timeoutTask = Task.Delay(2000);
                         var completedTask = await Task.WhenAny(connectTask, timeoutTask);
                         sw.Stop();
@@ -305,7 +307,7 @@ namespace JalviBex
             List<PlayerViewModel> playersList = new List<PlayerViewModel>();
             try
             {
-                string jsonStr = await _httpClient.GetStringAsync("http://203.0.113.10/api/server_info.php");
+                string jsonStr = await _httpClient.GetStringAsync(SERVER_URL + "api/server_info.php");
                 System.Web.Script.Serialization.JavaScriptSerializer jsonSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 var dataDict = jsonSerializer.Deserialize<Dictionary<string, object>>(jsonStr);
                 
