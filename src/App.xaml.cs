@@ -24,7 +24,7 @@ namespace JalviBex
             if (!createdNew)
             {
                 // App is already running
-                System.Windows.MessageBox.Show("Starfall KalOnline Launcher is already running!", "Launcher Running", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                MessageBox.Show("Starfall KalOnline Launcher is already running!", "Launcher Running", MessageBoxButton.OK, MessageBoxImage.Information);
                 this.Shutdown();
                 // Returning here skips the protocol setup and base startup for the second copy.
                 return;

@@ -44,8 +44,7 @@ namespace JalviBex
         {
             InitializeComponent();
             
-            var handler = new HttpClientHandler();
-            _httpClient = new HttpClient(handler);
+            _httpClient = new HttpClient();
             _httpClient.Timeout = TimeSpan.FromSeconds(30);
         }
 
@@ -308,7 +307,7 @@ namespace JalviBex
             try
             {
                 string jsonStr = await _httpClient.GetStringAsync(SERVER_URL + "api/server_info.php");
-                System.Web.Script.Serialization.JavaScriptSerializer jsonSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+                JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
                 var dataDict = jsonSerializer.Deserialize<Dictionary<string, object>>(jsonStr);
                 
                 if (dataDict != null && dataDict.ContainsKey("top_players"))
@@ -881,7 +880,7 @@ namespace JalviBex
                 catch (Exception)
                 {
                     if (retry == 3) throw; // Throw after 3 failed retries
-                    System.Threading.Thread.Sleep(1000); // Wait 1 second before retry
+                    Thread.Sleep(1000); // Wait 1 second before retry
                 }
             }
         }

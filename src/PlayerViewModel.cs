@@ -86,7 +86,7 @@ namespace JalviBex
         /// <summary>
         /// Covers reborn 1 to 10 only; higher counts use the "&lt;RBn&gt;" fallback.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<int, string> RebornTags = new System.Collections.Generic.Dictionary<int, string>
+        static readonly Dictionary<int, string> RebornTags = new Dictionary<int, string>
 {
     { 1, "<S>" },
     { 2, "<C>" },
